@@ -176,10 +176,10 @@ namespace FlowMeterReportGenerator
 
             float flow = BitConverter.ToSingle(floatArray, 0);
 
-            floatArray[0] = response[9];
-            floatArray[1] = response[8];
-            floatArray[2] = response[11];
-            floatArray[3] = response[10];
+            floatArray[0] = response[13];
+            floatArray[1] = response[12];
+            floatArray[2] = response[15];
+            floatArray[3] = response[14];
 
             float dayTotal = BitConverter.ToSingle(floatArray, 0);
 
