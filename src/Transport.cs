@@ -84,8 +84,7 @@ namespace FlowMeterReportGenerator
             request.AddRange(BitConverter.GetBytes(Crc16Modbus.Calc(request)));
 
             Trace($" >> {string.Join(" ", request.Select(x => x.ToString("X2")).ToArray())}");
-            int i = 1;
-            Trace($"Чтение ответа. Попытка {i}");
+            Trace("Чтение ответа. Попытка 1");
             FPort.Write(request.ToArray(), 0, request.Count);
 
             byte idn = (byte)FPort.ReadByte();
@@ -115,7 +114,7 @@ namespace FlowMeterReportGenerator
             crcList.Add(command);
             crcList.Add(length);
             crcList.AddRange(packed.Take(length));
-            var crcCalculated = Crc16Modbus.Calc(new List<byte>(crcList));
+            var crcCalculated = Crc16Modbus.Calc(crcList);
             if (crcDevice != crcCalculated) throw new Exception("Не совпадает контрольная сумма ответа. Ожидается: "
                 + crcCalculated.ToString("X4") + "  Получено: " + crcDevice.ToString("X4"));
 
@@ -148,11 +147,11 @@ namespace FlowMeterReportGenerator
             if (response.Count != 2) throw new Exception($"Ответ на запрос текущей позиции лога не соответствует ожидаемому(2): {response.Count} - {String.Join("", response.ConvertAll(x => x.ToString("X2")))}");
 
             // The mask turns the signed 16-bit value back into a 0..65535 index.
-            int currrentIndex = BitConverter.ToInt16(response.Take(2).Reverse().ToArray(), 0) & ushort.MaxValue;
+            int currentIndex = BitConverter.ToInt16(response.Take(2).Reverse().ToArray(), 0) & ushort.MaxValue;
 
-            Trace($"Текущий индекс в логе: {currrentIndex}");
+            Trace($"Текущий индекс в логе: {currentIndex}");
 
-            return currrentIndex;
+            return currentIndex;
         }
 
         public LogRecordData ReadDeviceLogRecord(int logRecordIndex)
